@@ -129,7 +129,8 @@ namespace SmokeFireAnalyze
             }
             frameAlarms.Clear();
           }
-          if (frameAlarmCount >= frameAlarmThreshold)
+          // An alarm held above has already set frameAlarm to null, so it is not raised twice.
+          if (frameAlarmCount >= frameAlarmThreshold && frameAlarm != null)
           {
             if (analyzeAlarmHandler != null)
               analyzeAlarmHandler(this, alarm);
