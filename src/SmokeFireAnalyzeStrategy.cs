@@ -77,7 +77,7 @@ namespace SmokeFireAnalyze
       }
       // Sessions end on the first processed frame after frameAnalyzeCount frames have been
       // analysed: with 200 frames, on the 201st. That frame itself is not analysed.
-      if (frameAnalyzeIndex > frameAnalyzeCount)
+      if (frameAnalyzeIndex >= frameAnalyzeCount)
       {
         isAnalyzing = false;
         frameAnalyzeIndex = 0;

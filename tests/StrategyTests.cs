@@ -15,6 +15,7 @@ namespace SmokeFireAnalyze.Tests
         List<int> alarmCalls = new List<int>();
         int calls = 0;
         int beginCall = -1;
+        int endCall = -1;
 
         /// <summary>Creates the strategy as a host does: the type in the plug-in that implements IAnalyzeStrategy.</summary>
         IAnalyzeStrategy Create()
@@ -24,7 +25,7 @@ namespace SmokeFireAnalyze.Tests
             strategy.Analyze = new SmokeFireAnalyze();
             strategy.AnalyzeBegin += (sender, e) => { events.Add("begin " + e.GroupID); beginCall = calls; };
             strategy.AnalyzeAlarm += (sender, e) => { events.Add("alarm " + e.GroupID); alarms.Add(e); alarmCalls.Add(calls); };
-            strategy.AnalyzeEnd += (sender, e) => events.Add("end " + e.GroupID);
+            strategy.AnalyzeEnd += (sender, e) => { events.Add("end " + e.GroupID); endCall = calls; };
             return strategy;
         }
 
@@ -56,6 +57,8 @@ namespace SmokeFireAnalyze.Tests
             string groupID = events[0].Substring("begin ".Length);
             Assert.Equal("begin " + groupID, events.First());
             Assert.Equal("end " + groupID, events.Last());
+            // Every 5th frame is processed: 200 are analysed, and the next one ends the session.
+            Assert.Equal(strategy.FrameSkipRate * strategy.FrameAnalyzeCount, endCall - beginCall);
             Assert.All(events.Skip(1).Take(events.Count - 2), e => Assert.Equal("alarm " + groupID, e));
             Assert.InRange(alarms.Count, strategy.FrameAlarmThreshold + 1, strategy.FrameAnalyzeCount);
             // The first five go out together, on the fifth alarmed frame; every later one at once.
