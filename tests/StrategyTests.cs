@@ -49,13 +49,14 @@ namespace SmokeFireAnalyze.Tests
         {
             IAnalyzeStrategy strategy = Create();
             Thread session = new Thread(strategy.SyncAnalyzeStrategy);
+            session.IsBackground = true;
             session.Start();
             DateTime deadline = DateTime.Now.AddMinutes(1);
             Feed(strategy, () => session.IsAlive && DateTime.Now < deadline);
             Assert.True(session.Join(1000));
 
-            string groupID = events[0].Substring("begin ".Length);
-            Assert.Equal("begin " + groupID, events.First());
+            Assert.StartsWith("begin ", events.First());
+            string groupID = events.First().Substring("begin ".Length);
             Assert.Equal("end " + groupID, events.Last());
             // Every 5th frame is processed: 200 are analysed, and the next one ends the session.
             Assert.Equal(strategy.FrameSkipRate * strategy.FrameAnalyzeCount, endCall - beginCall);
