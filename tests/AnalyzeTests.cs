@@ -33,10 +33,10 @@ namespace SmokeFireAnalyze.Tests
             return frame;
         }
 
-        /// <summary>Decodes a frame as the strategy does, into a new 32 bpp bitmap.</summary>
-        internal static Bitmap Decode(byte[] frame)
+        /// <summary>Decodes a frame into bitmap, by default as the strategy does into a new 32 bpp one.</summary>
+        internal static Bitmap Decode(byte[] frame, Bitmap bitmap = null)
         {
-            Bitmap bitmap = new Bitmap(Width, Height);
+            bitmap = bitmap ?? new Bitmap(Width, Height);
             GCHandle pin = GCHandle.Alloc(frame, GCHandleType.Pinned);
             ImageProcessing.YV12.DecodeYV12ToGrey(pin.AddrOfPinnedObject(), bitmap);
             pin.Free();
@@ -96,10 +96,7 @@ namespace SmokeFireAnalyze.Tests
             byte[] frame = new byte[6 * 4 * 3 / 2];
             for (int i = 0; i < frame.Length; i++)
                 frame[i] = (byte)(i < 24 ? 40 * (i % 6) + 16 * (i / 6) + 1 : 255);
-            Bitmap bitmap = new Bitmap(6, 4, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
-            GCHandle pin = GCHandle.Alloc(frame, GCHandleType.Pinned);
-            ImageProcessing.YV12.DecodeYV12ToGrey(pin.AddrOfPinnedObject(), bitmap);
-            pin.Free();
+            Bitmap bitmap = Decode(frame, new Bitmap(6, 4, System.Drawing.Imaging.PixelFormat.Format24bppRgb));
             for (int y = 0; y < 4; y++)
                 for (int x = 0; x < 6; x++)
                 {

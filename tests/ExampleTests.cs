@@ -14,14 +14,14 @@ namespace SmokeFireAnalyze.Tests
             StringWriter output = new StringWriter();
             TextWriter console = Console.Out;
             Console.SetOut(output);
+            byte[] plain = AnalyzeTests.Frame(false, false);
+            byte[] patch = AnalyzeTests.Frame(true, false);
             try
             {
-                File.WriteAllBytes(path, AnalyzeTests.Frame(false, false).Concat(AnalyzeTests.Frame(true, false).Take(100)).ToArray());
+                File.WriteAllBytes(path, plain.Concat(patch.Take(100)).ToArray());
                 Assert.Equal(1, Example.Program.Main(new string[] { path, "160", "120" }));
                 Assert.Equal(1, Example.Program.Main(new string[] { path + ".missing" }));
 
-                byte[] plain = AnalyzeTests.Frame(false, false);
-                byte[] patch = AnalyzeTests.Frame(true, false);
                 File.WriteAllBytes(path, Enumerable.Repeat(plain, 50).Concat(Enumerable.Repeat(patch, 50)).SelectMany(f => f).ToArray());
                 Assert.Equal(0, Example.Program.Main(new string[] { path, "160", "120" }));
             }
