@@ -64,7 +64,7 @@ namespace SmokeFireAnalyze
             for (int y = 0; y < sizeOut.Height; y++)
                 for (int x = 0; x < sizeOut.Width; x++)
                 {
-                    int index = (y * sizeOut.Width + x) * 3;
+                    int index = MotionDetect.DataManager.GetIndex(x, y, sizeOut.Width);
                     byte pixValueIn = pIn[index];
                     byte pixValueSB = StableBackground[x, y];
 
@@ -111,11 +111,11 @@ namespace SmokeFireAnalyze
             for (int y = 0; y < sizeOut.Height; y++)
                 for (int x = 0; x < sizeOut.Width; x++)
                 {
-                    int index = (y * sizeOut.Width + x) * 3;
+                    int index = MotionDetect.DataManager.GetIndex(x, y, sizeOut.Width);
                     // The mask must be written before GetExpandRegion, which scans only the first
                     // channel for 255.
                     pOut[index] =
-                    (byte)((Math.Abs(StableBackground[x, y] - *(pIn + (y * sizeOut.Width + x) * 3)) > 30) ? 255 : 0);
+                    (byte)((Math.Abs(StableBackground[x, y] - *(pIn + index)) > 30) ? 255 : 0);
                     pOut[index + 1] = pOut[index + 2] = (byte)0;
                 }
 
@@ -253,8 +253,8 @@ namespace SmokeFireAnalyze
 namespace MotionDetect
 {
     /// <summary>
-    /// Helpers for interleaved pixel buffers with 3 bytes per pixel, blue first, and rows packed
-    /// with no padding.
+    /// Helpers for interleaved pixel buffers with 3 bytes per pixel, blue first, and rows padded
+    /// to a multiple of four bytes, as a locked 24 bpp bitmap has them.
     /// </summary>
     static class DataManager
     {
@@ -265,7 +265,7 @@ namespace MotionDetect
         /// </summary>
         public static int GetIndex(int x, int y, int w)
         {
-            return (y * w + x) * 3;
+            return y * ((w * 3 + 3) / 4 * 4) + x * 3;
         }
         public static int GetIndex(int x, int y, int w, int c)
         {

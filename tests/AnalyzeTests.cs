@@ -11,24 +11,24 @@ namespace SmokeFireAnalyze.Tests
         internal const int Height = 120;
 
         /// <summary>
-        /// One YV12 frame of Width x Height: a grey scene of 60 with, when patch is set, a patch
-        /// centred at (80, 60). The smooth patch falls off 3 levels a pixel from 150; the textured
-        /// one is a 40 x 40 square of alternating 120 and 220 columns. V and U hold 255 and 0.
+        /// One YV12 frame of width x Height: a grey scene of 60 with, when patch is set, a patch
+        /// centred at (centreX, centreY). The smooth patch falls off 3 levels a pixel from 150; the
+        /// textured one is a 40 x 40 square of alternating 120 and 220 columns. V and U hold 255 and 0.
         /// </summary>
-        internal static byte[] Frame(bool patch, bool textured)
+        internal static byte[] Frame(bool patch, bool textured, int width = Width, int centreX = 80, int centreY = 60)
         {
-            byte[] frame = new byte[Width * Height * 3 / 2];
-            for (int i = Width * Height; i < frame.Length; i++)
-                frame[i] = (byte)(i < Width * Height * 5 / 4 ? 255 : 0);
+            byte[] frame = new byte[width * Height * 3 / 2];
+            for (int i = width * Height; i < frame.Length; i++)
+                frame[i] = (byte)(i < width * Height * 5 / 4 ? 255 : 0);
             for (int y = 0; y < Height; y++)
-                for (int x = 0; x < Width; x++)
+                for (int x = 0; x < width; x++)
                 {
                     int value = 60;
                     if (patch && !textured)
-                        value += Math.Max(0, 90 - (int)(3 * Math.Sqrt((x - 80) * (x - 80) + (y - 60) * (y - 60))));
-                    else if (patch && Math.Abs(x - 80) < 20 && Math.Abs(y - 60) < 20)
+                        value += Math.Max(0, 90 - (int)(3 * Math.Sqrt((x - centreX) * (x - centreX) + (y - centreY) * (y - centreY))));
+                    else if (patch && Math.Abs(x - centreX) < 20 && Math.Abs(y - centreY) < 20)
                         value = x % 2 == 0 ? 120 : 220;
-                    frame[y * Width + x] = (byte)value;
+                    frame[y * width + x] = (byte)value;
                 }
             return frame;
         }
@@ -61,6 +61,21 @@ namespace SmokeFireAnalyze.Tests
             Assert.True(found.Contains(new Rectangle(65, 45, 30, 30)), found.ToString());
             Assert.True(new Rectangle(55, 35, 50, 50).Contains(found), found.ToString());
             Assert.Equal(new int[] { 2 }, regionType);
+        }
+
+        [Theory]
+        [InlineData(162, 80, 60)]   // 162 pixels of 24 bpp make 486 bytes a row, padded to 488
+        public void SmoothPatchIsReportedWhereItIs(int width, int centreX, int centreY)
+        {
+            IAnalyze.IAnalyze analyze = new SmokeFireAnalyze();
+            Rectangle[] region;
+            int[] regionType;
+            analyze.Analyze(Decode(Frame(false, false, width), new Bitmap(width, Height)), out region, out regionType);
+            Assert.True(analyze.Analyze(Decode(Frame(true, false, width, centreX, centreY), new Bitmap(width, Height)), out region, out regionType));
+            Rectangle found = Assert.Single(region);
+            Rectangle inner = Rectangle.Intersect(new Rectangle(centreX - 15, centreY - 15, 30, 30), new Rectangle(0, 0, width, Height));
+            Assert.True(found.Contains(inner), found.ToString());
+            Assert.True(new Rectangle(centreX - 25, centreY - 25, 50, 50).Contains(found), found.ToString());
         }
 
         [Fact]
