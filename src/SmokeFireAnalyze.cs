@@ -381,19 +381,19 @@ namespace MotionDetect
                     {
                         Rectangle rect = new Rectangle(x, y, 1, 1);
 
-                        for (int i = rect.Right; i < imageOut.Width; i++)
+                        for (int i = rect.Right; i <= imageOut.Width; i++)
                         {
-                            if (pOut[GetIndex(i, y, imageOut.Width)] == 0)
+                            if (i == imageOut.Width || pOut[GetIndex(i, y, imageOut.Width)] == 0)
                             {
                                 rect.Width = (int)(i - x);
                                 break;
                             }
                         }
 
-                        for (int j = rect.Bottom; j < imageOut.Height; j++)
+                        for (int j = rect.Bottom; j <= imageOut.Height; j++)
                         {
                             int whiteCount = 0;
-                            for (int i = rect.Left; i < rect.Right; i++)
+                            for (int i = rect.Left; i < rect.Right && j < imageOut.Height; i++)
                             {
                                 if (pOut[GetIndex(i, j, imageOut.Width)] > 0)
                                     whiteCount++;
@@ -406,7 +406,7 @@ namespace MotionDetect
                         }
 
 
-                        for (int i = rect.Left - 1; i > 0; i--)
+                        for (int i = rect.Left - 1; i >= 0; i--)
                         {
                             int whiteCount = 0;
                             for (int j = rect.Top; j < rect.Bottom; j++)
@@ -414,18 +414,18 @@ namespace MotionDetect
                                 if (pOut[GetIndex(i, j, imageOut.Width)] > 0)
                                     whiteCount++;
                             }
-                            if (whiteCount == 0)
+                            if (whiteCount == 0 || i == 0)
                             {
-                                rect.X = (int)(i);
                                 rect.Width += (int)(rect.Left - i);
+                                rect.X = (int)(i);
                                 break;
                             }
                         }
 
-                        for (int i = rect.Right; i < imageOut.Width; i++)
+                        for (int i = rect.Right; i <= imageOut.Width; i++)
                         {
                             int whiteCount = 0;
-                            for (int j = rect.Top; j < rect.Bottom; j++)
+                            for (int j = rect.Top; j < rect.Bottom && i < imageOut.Width; j++)
                             {
                                 if (pOut[GetIndex(i, j, imageOut.Width)] > 0)
                                     whiteCount++;
@@ -437,10 +437,10 @@ namespace MotionDetect
                             }
                         }
 
-                        for (int j = rect.Bottom; j < imageOut.Height; j++)
+                        for (int j = rect.Bottom; j <= imageOut.Height; j++)
                         {
                             int whiteCount = 0;
-                            for (int i = rect.Left; i < rect.Right; i++)
+                            for (int i = rect.Left; i < rect.Right && j < imageOut.Height; i++)
                             {
                                 if (pOut[GetIndex(i, j, imageOut.Width)] > 0)
                                     whiteCount++;

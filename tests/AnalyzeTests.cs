@@ -65,6 +65,8 @@ namespace SmokeFireAnalyze.Tests
 
         [Theory]
         [InlineData(162, 80, 60)]   // 162 pixels of 24 bpp make 486 bytes a row, padded to 488
+        [InlineData(160, 155, 115)] // the patch reaches the right and bottom edges
+        [InlineData(160, 12, 60)]   // it reaches the left edge, left of where its top row starts
         public void SmoothPatchIsReportedWhereItIs(int width, int centreX, int centreY)
         {
             IAnalyze.IAnalyze analyze = new SmokeFireAnalyze();
