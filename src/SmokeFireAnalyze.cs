@@ -150,6 +150,8 @@ namespace SmokeFireAnalyze
             {
                 // The clone is locked and read instead of the caller's bitmap. It must be unlocked
                 // again before Contour, because GetPixel cannot run on a locked bitmap.
+                if (bmpIn != null)
+                    bmpIn.Dispose();
                 bmpIn = (Bitmap)image.Clone();
                 int width = image.Width;
                 int height = image.Height;
