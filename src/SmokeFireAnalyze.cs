@@ -116,7 +116,7 @@ namespace SmokeFireAnalyze
                     // channel for 255.
                     pOut[index] =
                     (byte)((Math.Abs(StableBackground[x, y] - *(pIn + index)) > 30) ? 255 : 0);
-                    pOut[index + 1] = pOut[index + 2] = (byte)0;
+                    pOut[index + 1] = pOut[index + 2] = 0;
                 }
 
             // GetExpandRegion also rewrites the mask: it turns claimed pixels into 0,255 so they
@@ -357,8 +357,8 @@ namespace MotionDetect
 
                 } while (!(newPointFs[i].X >= 0.0f && newPointFs[i].X < rect.Width - 1 &&
                     newPointFs[i].Y >= 0.0f && newPointFs[i].Y < rect.Height - 1));
-                newPoints[i].X = (int)Convert.ToInt32(rect.X + newPointFs[i].X);
-                newPoints[i].Y = (int)Convert.ToInt32(rect.Y + newPointFs[i].Y);
+                newPoints[i].X = Convert.ToInt32(rect.X + newPointFs[i].X);
+                newPoints[i].Y = Convert.ToInt32(rect.Y + newPointFs[i].Y);
             }
             return newPoints;
         }
@@ -387,7 +387,7 @@ namespace MotionDetect
                         {
                             if (i == imageOut.Width || pOut[GetIndex(i, y, imageOut.Width)] == 0)
                             {
-                                rect.Width = (int)(i - x);
+                                rect.Width = i - x;
                                 break;
                             }
                         }
@@ -402,7 +402,7 @@ namespace MotionDetect
                             }
                             if (whiteCount == 0)
                             {
-                                rect.Height = (int)(j - y);
+                                rect.Height = j - y;
                                 break;
                             }
                         }
@@ -418,8 +418,8 @@ namespace MotionDetect
                             }
                             if (whiteCount == 0 || i == 0)
                             {
-                                rect.Width += (int)(rect.Left - i);
-                                rect.X = (int)(i);
+                                rect.Width += rect.Left - i;
+                                rect.X = i;
                                 break;
                             }
                         }
@@ -434,7 +434,7 @@ namespace MotionDetect
                             }
                             if (whiteCount == 0)
                             {
-                                rect.Width = (int)(i - rect.Left);
+                                rect.Width = i - rect.Left;
                                 break;
                             }
                         }
@@ -449,7 +449,7 @@ namespace MotionDetect
                             }
                             if (whiteCount == 0)
                             {
-                                rect.Height = (int)(j - y);
+                                rect.Height = j - y;
                                 break;
                             }
                         }
