@@ -55,7 +55,7 @@ namespace SmokeFireAnalyze
         /// gives (30+14)/15 = 2, so the new background is 102. Only the first byte of each 24-bit
         /// pixel is read, which is enough while the input is grey.
         /// </summary>
-        private unsafe object[] BackgroundModeling(byte* pIn, byte* pOut, System.Drawing.Size sizeIn, System.Drawing.Size sizeOut)
+        private unsafe object[] BackgroundModeling(byte* pIn, byte* pOut, Size sizeIn, Size sizeOut)
         {
             // The array is sized from the first frame. Later frames must match that size or
             // indexing goes out of range.
@@ -104,7 +104,7 @@ namespace SmokeFireAnalyze
         /// pixels inside the frame edge. The returned array holds every merged region, not just the
         /// outlined ones.
         /// </summary>
-        private unsafe Rectangle[] BackgroundSubtract(byte* pIn, byte* pOut, System.Drawing.Size sizeIn, System.Drawing.Size sizeOut)
+        private unsafe Rectangle[] BackgroundSubtract(byte* pIn, byte* pOut, Size sizeIn, Size sizeOut)
         {
 
 
