@@ -155,7 +155,6 @@ namespace SmokeFireAnalyze
                 bmpIn = (Bitmap)image.Clone();
                 int width = image.Width;
                 int height = image.Height;
-                long imageSize = width * height;
 
                 // The output bitmap is created once, from the first frame's size, and reused after
                 // that.
@@ -505,8 +504,8 @@ namespace MotionDetect
 
                         if (rect0.IntersectsWith(rect1))
                         {
-                            rect0.Inflate(-inflate.Width, -inflate.Height); ;
-                            rect1.Inflate(-inflate.Width, -inflate.Height); ;
+                            rect0.Inflate(-inflate.Width, -inflate.Height);
+                            rect1.Inflate(-inflate.Width, -inflate.Height);
 
                             rects.Remove(rect0);
                             rects.Remove(rect1);
