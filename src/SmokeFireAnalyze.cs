@@ -22,8 +22,7 @@ namespace SmokeFireAnalyze
         readonly Size sizeMax = new Size(200, 200);
         readonly Size sizeMin = new Size(10, 10);
         /// <summary>
-        /// Used twice in Analyze: as the largest accepted texture count, and as the minimum width
-        /// or height a region must reach.
+        /// The largest texture count (busy 2x2 cells, see Contour) of a region that Analyze keeps.
         /// </summary>
         private const int RectMaxTextureCount = 10;
         private const bool IsShowRectTexture = false;
@@ -185,7 +184,7 @@ namespace SmokeFireAnalyze
                         // Keeps low-texture regions: at most 10 busy 2x2 cells, with width or
                         // height of at least 10.
                         if (Contour(bmpIn, rect, false) <= RectMaxTextureCount &&
-                        (rect.Width >= RectMaxTextureCount || rect.Height >= RectMaxTextureCount))
+                        (rect.Width >= sizeMin.Width || rect.Height >= sizeMin.Height))
                         {
                             result.Add(rect);
                         }
